@@ -4,6 +4,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using CUE4Parse.FileProvider;
 using CUE4Parse.FileProvider.Objects;
+using acr_export;
 
 /// <summary>
 /// Exporta un coche entero para el visor web: la carrocería y sus extras (de la carpeta

@@ -292,7 +292,7 @@ public static class AcrMesh {
         return result;
     }
 
-    public static Dictionary<string, (Matrix4x4 M, Vector3 T)> Skeleton(byte[] b) {
+    public static Dictionary<string, (Matrix4x4 m, Vector3 p)> Skeleton(byte[] b) {
         var (names, pos) = Names(b);
         var result = new Dictionary<string, (Matrix4x4, Vector3)>();
         // A transform is 10 doubles, 80 bytes in all: a unit quaternion, then the translation,
