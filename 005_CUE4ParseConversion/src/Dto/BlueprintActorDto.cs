@@ -10,7 +10,6 @@ using CUE4Parse.UE4.Objects.Core.Math;
 using CUE4Parse.UE4.Objects.Core.Misc;
 using CUE4Parse.UE4.Objects.Engine;
 using CUE4Parse.UE4.Objects.UObject;
-using CUE4Parse_Conversion.Exporters;
 
 namespace CUE4Parse_Conversion.Dto;
 

@@ -1,6 +1,10 @@
 // Stand-in: the class an export becomes, picked by its type (stubs/README.md).
+using CUE4Parse.GameTypes.DBD.Assets.Exports.Components;
 using CUE4Parse.UE4.Assets.Exports;
+using CUE4Parse.UE4.Assets.Exports.Component;
 using CUE4Parse.UE4.Assets.Exports.Engine;
+using CUE4Parse.UE4.Assets.Exports.Paper2D;
+using CUE4Parse.UE4.Objects.Engine;
 using CUE4Parse.UE4.Objects.Engine.Curves;
 using CUE4Parse.UE4.Objects.UObject;
 
@@ -12,7 +16,15 @@ internal static class ObjectTypes
     {
         "DataTable" => new UDataTable(),
         "CurveLinearColor" => new UCurveLinearColor(),
-        "Class" or "BlueprintGeneratedClass" => new UClass(),
+        "Class" => new UClass(),
+        "BlueprintGeneratedClass" => new UBlueprintGeneratedClass(),
+        "SimpleConstructionScript" => new USimpleConstructionScript(),
+        "SCS_Node" => new USCS_Node(),
+        "InheritableComponentHandler" => new UInheritableComponentHandler(),
+        "ChildActorComponent" => new UChildActorComponent(),
+        "ActorSpawner" => new UActorSpawner(),
+        "PaperTileMap" => new UPaperTileMap(),
+        _ when type.EndsWith("Component") => new USceneComponent(),
         _ => new UObject(),
     };
 }

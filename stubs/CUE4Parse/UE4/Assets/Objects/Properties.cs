@@ -2,6 +2,8 @@
 // and the typed reads (TryGetValue, GetOrDefault) that UObject and FStructFallback share (stubs/README.md).
 using System.Globalization;
 using CUE4Parse.UE4.Assets.Exports;
+using CUE4Parse.UE4.Objects.Core.Math;
+using CUE4Parse.UE4.Objects.Core.Misc;
 using CUE4Parse.UE4.Objects.UObject;
 
 namespace CUE4Parse.UE4.Assets.Objects;
@@ -73,6 +75,16 @@ public class UScriptMap
 /// <summary>Reads a property as the type asked for; false when it is absent or of another type.</summary>
 public static class PropertyValues
 {
+    // Native structs, read from a plain struct of their fields.
+    private static readonly Dictionary<Type, Func<FStructFallback, object>> Natives = new()
+    {
+        [typeof(FVector)] = s => new FVector(s.GetOrDefault<float>("X"), s.GetOrDefault<float>("Y"), s.GetOrDefault<float>("Z")),
+        [typeof(FRotator)] = s => new FRotator(s.GetOrDefault<float>("Pitch"), s.GetOrDefault<float>("Yaw"), s.GetOrDefault<float>("Roll")),
+        [typeof(FQuat)] = s => new FQuat(s.GetOrDefault<float>("X"), s.GetOrDefault<float>("Y"), s.GetOrDefault<float>("Z"), s.GetOrDefault("W", 1f)),
+        [typeof(FTransform)] = s => new FTransform(s.GetOrDefault("Rotation", FQuat.Identity),
+            s.GetOrDefault("Translation", new FVector(0, 0, 0)), s.GetOrDefault("Scale3D", new FVector(1, 1, 1))),
+    };
+
     public static bool TryGet<T>(List<FPropertyTag> properties, out T obj, params string[] names)
     {
         foreach (var name in names)
@@ -101,6 +113,12 @@ public static class PropertyValues
                 return true;
             case UScriptStruct s:
                 return TryConvert(s.StructType, type, out result);
+            case FStructFallback s when Natives.TryGetValue(plain, out var read):
+                result = read(s);
+                return true;
+            case FName n when plain == typeof(FGuid):
+                result = new FGuid(n.Text);
+                return true;
             case int or float when plain.IsPrimitive && plain != typeof(bool):
                 result = Convert.ChangeType(value, plain, CultureInfo.InvariantCulture);
                 return true;

@@ -1,0 +1,33 @@
+using System;
+using System.Collections.Generic;
+using CUE4Parse.UE4.Objects.Engine;
+
+namespace CUE4Parse_Conversion.Dto;
+
+public partial class BlueprintActorDto
+{
+    /// <summary>
+    /// Builds the component tree in order: class chain, native components, inherited overrides,
+    /// construction scripts; the root they find becomes the root component.
+    /// </summary>
+    internal BlueprintActorDto(UBlueprintGeneratedClass blueprint, HashSet<string> ancestry, int depth) : base(blueprint)
+    {
+        var a = new ActorContext { blueprint = blueprint, self = this, depth = depth, ancestry = ancestry };
+        var b = new HierarchyState
+        {
+            nativeByName = new(StringComparer.Ordinal),
+            byTemplatePtr = [],
+            overridesByGuid = [],
+            overridesByKey = [],
+            visitedNodes = [],
+            scsByVariable = [],
+            scsByName = new(StringComparer.Ordinal),
+            classKey = blueprint.GetPathName(),
+        };
+        b.chain = CollectClassChain(ref a);
+        BuildNativeComponents(ref a, ref b);
+        CollectOverrides(ref b);
+        WalkConstructionScripts(ref a, ref b);
+        RootComponent = b.root;
+    }
+}
