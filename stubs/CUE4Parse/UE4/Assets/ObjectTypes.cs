@@ -3,6 +3,9 @@ using CUE4Parse.GameTypes.DBD.Assets.Exports.Components;
 using CUE4Parse.UE4.Assets.Exports;
 using CUE4Parse.UE4.Assets.Exports.Component;
 using CUE4Parse.UE4.Assets.Exports.Engine;
+using CUE4Parse.UE4.Assets.Exports.Material;
+using CUE4Parse.UE4.Assets.Exports.SkeletalMesh;
+using CUE4Parse.UE4.Assets.Exports.Texture;
 using CUE4Parse.UE4.Assets.Exports.Paper2D;
 using CUE4Parse.UE4.Objects.Engine;
 using CUE4Parse.UE4.Objects.Engine.Curves;
@@ -24,6 +27,10 @@ internal static class ObjectTypes
         "ChildActorComponent" => new UChildActorComponent(),
         "ActorSpawner" => new UActorSpawner(),
         "PaperTileMap" => new UPaperTileMap(),
+        "Material" => new UMaterial(),
+        "MaterialInstanceConstant" => new UMaterialInstanceConstant(),
+        "Texture2D" => new UTexture2D(),
+        "SkeletalMesh" => new USkeletalMesh(),
         _ when type.EndsWith("Component") => new USceneComponent(),
         _ => new UObject(),
     };

@@ -81,6 +81,7 @@ public static class PropertyValues
         [typeof(FVector)] = s => new FVector(s.GetOrDefault<float>("X"), s.GetOrDefault<float>("Y"), s.GetOrDefault<float>("Z")),
         [typeof(FRotator)] = s => new FRotator(s.GetOrDefault<float>("Pitch"), s.GetOrDefault<float>("Yaw"), s.GetOrDefault<float>("Roll")),
         [typeof(FQuat)] = s => new FQuat(s.GetOrDefault<float>("X"), s.GetOrDefault<float>("Y"), s.GetOrDefault<float>("Z"), s.GetOrDefault("W", 1f)),
+        [typeof(FLinearColor)] = s => new FLinearColor(s.GetOrDefault<float>("R"), s.GetOrDefault<float>("G"), s.GetOrDefault<float>("B"), s.GetOrDefault("A", 1f)),
         [typeof(FTransform)] = s => new FTransform(s.GetOrDefault("Rotation", FQuat.Identity),
             s.GetOrDefault("Translation", new FVector(0, 0, 0)), s.GetOrDefault("Scale3D", new FVector(1, 1, 1))),
     };

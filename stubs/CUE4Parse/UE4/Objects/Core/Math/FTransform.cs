@@ -35,3 +35,8 @@ public record struct FTransform(FQuat Rotation, FVector Translation, FVector Sca
 
     public override string ToString() => $"T({Translation}) R({Rotation}) S({Scale3D})";
 }
+
+public record struct FLinearColor(float R, float G, float B, float A)
+{
+    public override string ToString() => $"R={R} G={G} B={B} A={A}";
+}

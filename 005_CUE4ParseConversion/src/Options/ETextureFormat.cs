@@ -1,0 +1,6 @@
+namespace CUE4Parse_Conversion.Options;
+
+public enum ETextureFormat
+{
+    Png
+}

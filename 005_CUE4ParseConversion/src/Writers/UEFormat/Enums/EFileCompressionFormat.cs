@@ -1,0 +1,6 @@
+namespace CUE4Parse_Conversion.Writers.UEFormat.Enums;
+
+public enum EFileCompressionFormat
+{
+    None
+}
