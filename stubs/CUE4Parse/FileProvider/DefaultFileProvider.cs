@@ -1,11 +1,15 @@
 // Stand-in for the Unreal asset library's file provider. Each subfolder of the given directory is one
-// container; a file's key is its path inside its container, '/'-separated, compared with the given
+// container; a container X beside a file X.guid needs the key of that GUID and stays unloaded until it
+// is submitted; a file's key is its path inside its container, '/'-separated, compared with the given
 // comparer. A package is the JSON text of a .uasset file; an object path /Game/X/Y.Y names the package
 // <GameName>/Content/X/Y (stubs/README.md).
 using System.Text.Json.Nodes;
+using CUE4Parse.Encryption.Aes;
 using CUE4Parse.FileProvider.Objects;
+using CUE4Parse.MappingsProvider.Usmap;
 using CUE4Parse.UE4.Assets;
 using CUE4Parse.UE4.Assets.Exports;
+using CUE4Parse.UE4.Objects.Core.Misc;
 using CUE4Parse.UE4.Versions;
 
 namespace CUE4Parse.FileProvider;
@@ -14,6 +18,8 @@ public class DefaultFileProvider
 {
     private readonly string _directory;
     private readonly List<string> _containers = new();
+    private readonly Dictionary<string, FGuid> _encrypted = new();
+    private readonly Dictionary<FGuid, FAesKey> _keys = new();
     private readonly Dictionary<string, GameFile> _files;
     private readonly Dictionary<string, Package> _packages;
 
@@ -27,20 +33,41 @@ public class DefaultFileProvider
 
     public VersionContainer Versions { get; }
 
+    /// <summary>The provider whose files were listed last: soft paths made without a package load through it.</summary>
+    internal static DefaultFileProvider? LastMounted { get; private set; }
+
+    public FileUsmapTypeMappingsProvider? MappingsContainer { get; set; }
+
+    public IReadOnlyCollection<string> MountedVfs => _containers;
+
+    public IReadOnlyCollection<string> UnloadedVfs => _encrypted.Keys;
+
     public IReadOnlyDictionary<string, GameFile> Files => _files;
 
     /// <summary>The project folder that holds Content/, which /Game/ stands for.</summary>
     public string GameName { get; private set; } = "";
 
-    /// <summary>Finds the containers: every subfolder of the directory.</summary>
+    /// <summary>Finds the containers: every subfolder of the directory; those that name a key wait for it.</summary>
     public void Initialize()
     {
-        _containers.AddRange(Directory.GetDirectories(_directory).Order(StringComparer.Ordinal));
+        foreach (var container in Directory.GetDirectories(_directory).Order(StringComparer.Ordinal))
+            if (File.Exists(container + ".guid")) _encrypted[container] = new FGuid(File.ReadAllText(container + ".guid").Trim());
+            else _containers.Add(container);
     }
 
-    /// <summary>Lists the files of every mounted container; a key already taken keeps its first file.</summary>
+    /// <summary>The key for the containers that name this GUID; the main key's GUID is all zeros.</summary>
+    public void SubmitKey(FGuid guid, FAesKey key) => _keys[guid] = key;
+
+    /// <summary>Mounts the containers whose key was submitted, then lists the files of every mounted
+    /// container; a key already taken keeps its first file.</summary>
     public void PostMount()
     {
+        foreach (var (container, guid) in _encrypted.Where(e => _keys.ContainsKey(e.Value)).ToList())
+        {
+            _encrypted.Remove(container);
+            _containers.Add(container);
+        }
+        LastMounted = this;
         foreach (var container in _containers)
             foreach (var file in Directory.EnumerateFiles(container, "*", SearchOption.AllDirectories).Order(StringComparer.Ordinal))
             {

@@ -1,6 +1,7 @@
 // Stand-in: the class an export becomes, picked by its type (stubs/README.md).
 using CUE4Parse.GameTypes.DBD.Assets.Exports.Components;
 using CUE4Parse.UE4.Assets.Exports;
+using CUE4Parse.UE4.Assets.Exports.Animation;
 using CUE4Parse.UE4.Assets.Exports.Component;
 using CUE4Parse.UE4.Assets.Exports.Engine;
 using CUE4Parse.UE4.Assets.Exports.Material;
@@ -31,6 +32,8 @@ internal static class ObjectTypes
         "MaterialInstanceConstant" => new UMaterialInstanceConstant(),
         "Texture2D" => new UTexture2D(),
         "SkeletalMesh" => new USkeletalMesh(),
+        "AnimSequence" => new UAnimSequence(),
+        "Skeleton" => new USkeleton(),
         _ when type.EndsWith("Component") => new USceneComponent(),
         _ => new UObject(),
     };

@@ -4,6 +4,8 @@ using System.Text.Json.Nodes;
 using CUE4Parse.FileProvider;
 using CUE4Parse.UE4.Assets.Exports;
 using CUE4Parse.UE4.Assets.Objects;
+using CUE4Parse.UE4.Objects.Core.i18N;
+using CUE4Parse.UE4.Objects.GameplayTags;
 using CUE4Parse.UE4.Objects.UObject;
 
 namespace CUE4Parse.UE4.Assets;
@@ -105,8 +107,16 @@ public sealed class Package : IPackage
                 return null;
             case JsonArray array:
                 return new UScriptArray(array.Select(n => new FPropertyTagType(ReadValue(n))).ToList());
-            case JsonObject o when o["$ref"] is { } r:
-                return Reference((string?)r);
+            case JsonObject o when o.ContainsKey("$ref"):
+                return Reference((string?)o["$ref"]);
+            case JsonObject o when o["$soft"] is { } soft:
+                return new FSoftObjectPath(new FName((string)soft!), "", this);
+            case JsonObject o when o["$text"] is { } text:
+                return new FText((string)text!);
+            case JsonObject o when o["$tag"] is { } tag:
+                return new UScriptStruct(new FGameplayTag(new FName((string)tag!)));
+            case JsonObject o when o["$map"] is JsonArray map:
+                return new UScriptMap(map.ToDictionary(e => new FPropertyTagType(ReadValue(e![0])), e => (FPropertyTagType?)new FPropertyTagType(ReadValue(e![1]))));
             case JsonObject o:
                 return new UScriptStruct(new FStructFallback(ReadProperties(o)));
         }
