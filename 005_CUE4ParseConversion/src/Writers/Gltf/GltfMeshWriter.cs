@@ -62,7 +62,7 @@ internal static class GltfMeshWriter
 	{
 		var accessor = model.CreateAccessor();
 		accessor.SetVertexData(model.UseBufferView(MemoryMarshal.AsBytes(data.AsSpan()).ToArray(), 0, null, 0, BufferMode.ARRAY_BUFFER),
-			0, data.Length, dimensions, EncodingType.FLOAT, false);
+			0, data.Length, new AttributeFormat(dimensions, EncodingType.FLOAT));
 		return accessor;
 	}
 

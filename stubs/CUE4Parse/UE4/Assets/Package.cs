@@ -53,8 +53,6 @@ public sealed class Package : IPackage
 
     public IEnumerable<UObject> GetExports() => _objects.Select(o => o.Value);
 
-    public UObject? GetExport(string name) => IndexOf(name) is var i and >= 0 ? _objects[i].Value : null;
-
     public ResolvedObject? ResolvePackageIndex(FPackageIndex? index)
     {
         if (index is null || index.IsNull) return null;

@@ -27,6 +27,4 @@ public class UObject : IPropertyHolder
     protected internal virtual void Deserialize(JsonObject export, Package package)
     {
     }
-
-    public override string ToString() => GetPathName();
 }
