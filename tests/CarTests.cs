@@ -1,8 +1,6 @@
 using System.Text;
 using System.Text.Json;
 using acr_export;
-using CUE4Parse.FileProvider;
-using CUE4Parse.UE4.Versions;
 using SixLabors.ImageSharp;
 using Xunit;
 
@@ -78,9 +76,7 @@ public class CarTests
             Directory.CreateDirectory(Path.Combine(paks, "c/acr/Content/Vehicles", car, "Deformable"));
             File.WriteAllBytes(Path.Combine(paks, "c/acr/Content/Vehicles", car, "Deformable/SK_Body.uasset"), []);
         }
-        var provider = new DefaultFileProvider(paks, SearchOption.TopDirectoryOnly, new VersionContainer(), StringComparer.OrdinalIgnoreCase);
-        provider.Initialize();
-        provider.PostMount();
+        var provider = Support.Mount(paks);
 
         Assert.Equal("SkodaFabiaRS", CarCommand.FindCar(provider, "skoda fabia-RS")!.Value.group);
         Assert.Equal("SkodaFabia", CarCommand.FindCar(provider, "Skoda Fabia")!.Value.group);

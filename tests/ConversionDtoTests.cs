@@ -1,8 +1,6 @@
 using System.Text.Json.Nodes;
-using CUE4Parse.FileProvider;
 using CUE4Parse.UE4.Assets.Exports.Paper2D;
 using CUE4Parse.UE4.Objects.Engine;
-using CUE4Parse.UE4.Versions;
 using CUE4Parse_Conversion.Dto;
 using CUE4Parse_Conversion.Dto.Custom.DBD;
 using Xunit;
@@ -11,17 +9,9 @@ public class ConversionDtoTests
 {
     const string Cabin = "dbd/DeadByDaylight/Content/Blueprints/BP_Cabin.uasset";
 
-    static DefaultFileProvider Mount(string paks)
-    {
-        var provider = new DefaultFileProvider(paks, SearchOption.TopDirectoryOnly, new VersionContainer(), StringComparer.OrdinalIgnoreCase);
-        provider.Initialize();
-        provider.PostMount();
-        return provider;
-    }
-
     static string Paks => Path.Combine(Support.Sample("map"), "paks");
 
-    static BlueprintActorDto Actor(string paks, string path) => new((UBlueprintGeneratedClass)Mount(paks).LoadPackageObject(path));
+    static BlueprintActorDto Actor(string paks, string path) => new((UBlueprintGeneratedClass)Support.Mount(paks).LoadPackageObject(path));
 
     static SceneComponentDto Find(SceneComponentDto root, string name) =>
         root.Name == name ? root : root.Children.Select(c => Find(c, name)).FirstOrDefault(c => c != null)!;
@@ -69,7 +59,7 @@ public class ConversionDtoTests
     [Fact]
     public void MapPlacesTilesQuadrantsBasementGameplayAndEnvironment()
     {
-        var map = (UPaperTileMap)Mount(Paks).LoadPackageObject("/Game/Maps/Farm/TM_Farm");
+        var map = (UPaperTileMap)Support.Mount(Paks).LoadPackageObject("/Game/Maps/Farm/TM_Farm");
         var scene = new DeadByDaylightMapDto(map, 1);
 
         Assert.Equal(["BP_Tile_Barn_C", "BP_Tile_Field_C", "Quadrant_NE", "Basement", "Generator_01", "Environment"], scene.Actors.Select(a => a.Name));

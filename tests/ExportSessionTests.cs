@@ -17,13 +17,7 @@ public class ExportSessionTests
 {
     const string Soldier = "/Game/Characters/Soldier/";
 
-    static DefaultFileProvider Mount(EGame game = EGame.GAME_UE5_3)
-    {
-        var provider = new DefaultFileProvider(Path.Combine(Support.Sample("cosmetics"), "paks"), SearchOption.TopDirectoryOnly, new VersionContainer(game), StringComparer.OrdinalIgnoreCase);
-        provider.Initialize();
-        provider.PostMount();
-        return provider;
-    }
+    static DefaultFileProvider Mount(EGame game = EGame.GAME_UE5_3) => Support.Mount(Path.Combine(Support.Sample("cosmetics"), "paks"), game);
 
     // as sfextract builds them
     static ExportOptions Options(bool exportMaterials = true, bool includeDisabled = false) => new(

@@ -1,4 +1,6 @@
 using System.Reflection;
+using CUE4Parse.FileProvider;
+using CUE4Parse.UE4.Versions;
 using Xunit;
 
 // The programs write to the process's console, so the tests run one at a time.
@@ -13,6 +15,15 @@ static class Support
             if (Directory.Exists(Path.Combine(dir.FullName, "stubs", "sample")))
                 return Path.Combine(dir.FullName, "stubs", "sample", name);
         throw new DirectoryNotFoundException("stubs/sample");
+    }
+
+    /// <summary>The game files in a folder, mounted as the programs mount them: no keys, no mappings.</summary>
+    public static DefaultFileProvider Mount(string paks, EGame game = EGame.GAME_UE5_3)
+    {
+        var provider = new DefaultFileProvider(paks, SearchOption.TopDirectoryOnly, new VersionContainer(game), StringComparer.OrdinalIgnoreCase);
+        provider.Initialize();
+        provider.PostMount();
+        return provider;
     }
 
     public static string TempDir()

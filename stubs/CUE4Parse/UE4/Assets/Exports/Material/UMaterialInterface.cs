@@ -28,10 +28,12 @@ public class UMaterialInterface : UObject
         foreach (var (name, value) in Values<UTexture>("TextureParameterValues")) parameters.Textures[name] = value;
     }
 
-    private IEnumerable<(string, T)> Values<T>(string property) =>
-        from entry in GetOrDefault<FStructFallback[]>(property, [])
-        where entry.TryGetValue(out T value, "ParameterValue") && value is not null
-        select (entry.GetOrDefault<FName>("ParameterName").Text, entry.GetOrDefault<T>("ParameterValue"));
+    private IEnumerable<(string, T)> Values<T>(string property)
+    {
+        foreach (var entry in GetOrDefault<FStructFallback[]>(property, []))
+            if (entry.TryGetValue(out T value, "ParameterValue") && value is not null)
+                yield return (entry.GetOrDefault<FName>("ParameterName").Text, value);
+    }
 }
 
 public class UMaterial : UMaterialInterface
