@@ -68,6 +68,9 @@ public class ConversionDtoTests
         // the variation, the active spawner expanded, the inactive one cleared, the event decoration gone
         Assert.Equal(["Slot_Props_GEN_VARIABLE", "Spawner_Hook_GEN_VARIABLE", "Spawner_Totem_GEN_VARIABLE"], Names(barn.Children));
         Assert.Equal(["BP_Props_Hay_C", "BP_Hook_C"], barn.Children.SelectMany(c => c.AttachedActors).Select(a => a.Name));
+        // a mesh component whose mesh is null stays one with the null index; pitch 90 turns about -Y
+        var trough = (MeshComponentDto)Find(scene.Actors[1].RootComponent!.AttachedActors[0].RootComponent!, "Trough_GEN_VARIABLE");
+        Assert.Equal((true, -0.70711f), (trough.MeshPtr.IsNull, MathF.Round(trough.Transform.Rotation.Y, 5)));
         var quadrant = scene.Actors[2].RootComponent!.AttachedActors[0].RootComponent!;
         Assert.Equal([0, 1], quadrant.Children.Select(c => c.AttachedActors.Count));
 

@@ -27,6 +27,7 @@ public class HostTests
     {
         var (code, host) = Host(Paks, "stegosaurus");
 
+        // the container's Engine/Content is not taken for the game's folder
         Assert.Equal(0, code);
         Assert.Equal("Stegosaurus", host.GetProperty("name").GetString());
         Assert.Equal(80.5, host.GetProperty("capsule").GetProperty("radius").GetDouble());

@@ -70,6 +70,13 @@ public class SfextractTests
         Assert.Contains("<AthenaCharacterItemDefinition> CID_003_Patrol", output);
         Assert.Contains("VariantChannelTag = Cosmetics.Variant.Channel.Parts", output);
         Assert.Contains("Nothing_Here: not found", output);
+
+        // a plain container named after the one unlocked by its key does not take its files
+        var paks = Support.CopyOf(Path.Combine(Sample, "paks"));
+        const string ranger = "FortniteGame/Content/Athena/Items/Cosmetics/Characters/CID_002_Ranger.uasset";
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(paks, "zzz", ranger))!);
+        File.WriteAllText(Path.Combine(paks, "zzz", ranger), """{"exports": [{"type": "DataAsset", "name": "CID_002_Ranger"}]}""");
+        Assert.Contains("<AthenaCharacterItemDefinition> CID_002_Ranger", RunOn(paks, "-", "--probe", "CID_002_Ranger").Out);
     }
 
     [Fact]

@@ -28,11 +28,8 @@ public class FName
 {
     public FName(UAsset asset, string value)
     {
-        Asset = asset;
         Value = value;
     }
-
-    public UAsset Asset { get; }
 
     public string Value { get; }
 

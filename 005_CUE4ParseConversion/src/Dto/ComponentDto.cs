@@ -9,15 +9,12 @@ namespace CUE4Parse_Conversion.Dto;
 /// </summary>
 public abstract class ComponentDto
 {
-    protected ComponentDto(string name, ActorDto owner)
+    protected ComponentDto(string name)
     {
         Name = name;
-        Owner = owner;
     }
 
     public string Name { get; }
-
-    public ActorDto Owner { get; }
 
     /// <summary>
     /// The DTO of a component template: a mesh component when the template names a mesh, else a scene

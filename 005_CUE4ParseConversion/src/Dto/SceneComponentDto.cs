@@ -11,7 +11,7 @@ namespace CUE4Parse_Conversion.Dto;
 /// </summary>
 public class SceneComponentDto : ComponentDto, IDisposable
 {
-    public SceneComponentDto(FTransform transform, string name, ActorDto owner) : base(name, owner)
+    public SceneComponentDto(FTransform transform, string name, ActorDto owner) : base(name)
     {
         Transform = transform;
     }

@@ -10,10 +10,7 @@ public abstract class SceneDto
 {
     protected SceneDto(UObject asset)
     {
-        Name = asset.Name;
     }
-
-    public string Name { get; }
 
     public List<ActorDto> Actors { get; } = [];
 }

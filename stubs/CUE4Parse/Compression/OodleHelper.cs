@@ -4,14 +4,11 @@ namespace CUE4Parse.Compression;
 
 public static class OodleHelper
 {
-    public static string? LibraryPath { get; private set; }
-
     /// <summary>There is nowhere to download the library from: always false.</summary>
     public static bool DownloadOodleDll(ref string? path) => false;
 
     public static void Initialize(string path)
     {
         if (!File.Exists(path)) throw new FileNotFoundException("Oodle library not found", path);
-        LibraryPath = path;
     }
 }

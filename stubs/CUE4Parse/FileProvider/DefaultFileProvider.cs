@@ -59,7 +59,7 @@ public class DefaultFileProvider
     public void SubmitKey(FGuid guid, FAesKey key) => _keys[guid] = key;
 
     /// <summary>Mounts the containers whose key was submitted, then lists the files of every mounted
-    /// container; a key already taken keeps its first file.</summary>
+    /// container in name order; a key already taken keeps its first file.</summary>
     public void PostMount()
     {
         foreach (var (container, guid) in _encrypted.Where(e => _keys.ContainsKey(e.Value)).ToList())
@@ -67,14 +67,17 @@ public class DefaultFileProvider
             _encrypted.Remove(container);
             _containers.Add(container);
         }
+        _containers.Sort(StringComparer.Ordinal);
         LastMounted = this;
         foreach (var container in _containers)
             foreach (var file in Directory.EnumerateFiles(container, "*", SearchOption.AllDirectories).Order(StringComparer.Ordinal))
             {
                 var key = Path.GetRelativePath(container, file).Replace('\\', '/');
-                _files.TryAdd(key, new GameFile(key, file));
+                _files.TryAdd(key, new GameFile(file));
             }
-        GameName = _files.Keys.Select(k => k.Split('/')).FirstOrDefault(s => s.Length > 2 && s[1].Equals("Content", StringComparison.OrdinalIgnoreCase))?[0] ?? "";
+        // Engine content (Engine/Content, a plug-in's XEngine/Content) is not the game's.
+        GameName = _files.Keys.Select(k => k.Split('/')).FirstOrDefault(s => s.Length > 2 && s[1].Equals("Content", StringComparison.OrdinalIgnoreCase)
+            && !s[0].EndsWith("Engine", StringComparison.OrdinalIgnoreCase))?[0] ?? "";
     }
 
     /// <summary>A package by its path: /Game/X/Y, or a file key without its extension.</summary>

@@ -1,4 +1,4 @@
-// Stand-in for the Unreal asset library's AES key: "0x" and 64 hex digits; a malformed key throws.
+// Stand-in for the Unreal asset library's AES key: 64 hex digits, "0x" before them or not; a malformed key throws.
 namespace CUE4Parse.Encryption.Aes;
 
 public class FAesKey

@@ -5,14 +5,10 @@ public class GameFile
 {
     private readonly string _diskPath;
 
-    public GameFile(string path, string diskPath)
+    public GameFile(string diskPath)
     {
-        Path = path;
         _diskPath = diskPath;
     }
-
-    /// <summary>The key: the path inside its container, '/'-separated.</summary>
-    public string Path { get; }
 
     public byte[] Read() => File.ReadAllBytes(_diskPath);
 }

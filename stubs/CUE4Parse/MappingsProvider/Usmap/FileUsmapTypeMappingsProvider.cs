@@ -6,8 +6,6 @@ public class FileUsmapTypeMappingsProvider
 {
     public FileUsmapTypeMappingsProvider(string path, StringComparer pathComparer)
     {
-        Data = File.ReadAllBytes(path);
+        File.ReadAllBytes(path);
     }
-
-    public byte[] Data { get; }
 }

@@ -102,7 +102,7 @@ public sealed class Package : IPackage
         switch (node)
         {
             case null:
-                return null;
+                return new FPackageIndex(this, 0);
             case JsonArray array:
                 return new UScriptArray(array.Select(n => new FPropertyTagType(ReadValue(n))).ToList());
             case JsonObject o when o.ContainsKey("$ref"):

@@ -11,13 +11,10 @@ public class FSoftObjectPath
     public FSoftObjectPath(FName assetPathName, string subPathString, IPackage? owner)
     {
         AssetPathName = assetPathName;
-        SubPathString = subPathString;
         Owner = owner;
     }
 
     public FName AssetPathName { get; }
-
-    public string SubPathString { get; }
 
     public IPackage? Owner { get; }
 

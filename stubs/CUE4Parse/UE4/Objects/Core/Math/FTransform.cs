@@ -16,15 +16,16 @@ public record struct FQuat(float X, float Y, float Z, float W)
     public override string ToString() => $"X={X} Y={Y} Z={Z} W={W}";
 }
 
-/// <summary>Degrees: Pitch about Y, Yaw about Z, Roll about X.</summary>
+/// <summary>Degrees: Pitch about Y, Yaw about Z, Roll about X; pitch 90 turns X up to +Z, roll 90 turns +Y
+/// to -Z, so both turn against the right-handed sense.</summary>
 public record struct FRotator(float Pitch, float Yaw, float Roll)
 {
     public FQuat Quaternion()
     {
         const float rad = MathF.PI / 180;
         var q = System.Numerics.Quaternion.CreateFromAxisAngle(Vector3.UnitZ, Yaw * rad)
-              * System.Numerics.Quaternion.CreateFromAxisAngle(Vector3.UnitY, Pitch * rad)
-              * System.Numerics.Quaternion.CreateFromAxisAngle(Vector3.UnitX, Roll * rad);
+              * System.Numerics.Quaternion.CreateFromAxisAngle(Vector3.UnitY, -Pitch * rad)
+              * System.Numerics.Quaternion.CreateFromAxisAngle(Vector3.UnitX, -Roll * rad);
         return new FQuat(q.X, q.Y, q.Z, q.W);
     }
 }
