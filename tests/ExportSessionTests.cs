@@ -11,6 +11,7 @@ using CUE4Parse_Conversion.Options;
 using CUE4Parse_Conversion.Writers.Gltf;
 using CUE4Parse_Conversion.Writers.UEFormat.Enums;
 using SharpGLTF.Schema2;
+using SixLabors.ImageSharp.PixelFormats;
 using Xunit;
 
 public class ExportSessionTests
@@ -45,6 +46,11 @@ public class ExportSessionTests
         var files = results.SelectMany(r => r.DiskFilePaths).Select(f => Path.GetRelativePath(outDir, f).Replace('\\', '/')).ToList();
         Assert.Equal(["Game/Characters/Soldier/Materials/MI_Soldier_Body.json", "Game/Characters/Soldier/Meshes/SK_Soldier.glb",
             "Game/Characters/Soldier/Textures/T_Soldier_D.png", "Game/Characters/Soldier/Textures/T_Soldier_N.png"], files.Order());
+        // the DXT1 block's two colours, red on the diagonal; the BC5 normal's blue is rebuilt as its Z
+        using var diffuse = SixLabors.ImageSharp.Image.Load<Rgba32>(Path.Combine(outDir, "Game/Characters/Soldier/Textures/T_Soldier_D.png"));
+        Assert.Equal([new Rgba32(255, 0, 0), new Rgba32(0, 0, 255), new Rgba32(255, 0, 0)], new[] { diffuse[0, 0], diffuse[1, 0], diffuse[1, 1] });
+        using var normal = SixLabors.ImageSharp.Image.Load<Rgba32>(Path.Combine(outDir, "Game/Characters/Soldier/Textures/T_Soldier_N.png"));
+        Assert.Equal(new Rgba32(218, 128, 217), normal[0, 0]);
 
         var model = ModelRoot.Load(Path.Combine(outDir, "Game/Characters/Soldier/Meshes/SK_Soldier.glb"));
         var primitives = model.LogicalMeshes.Single().Primitives;

@@ -82,8 +82,6 @@ namespace CUE4Parse_Conversion
 			switch (obj)
 			{
 				case USkeletalMesh mesh:
-					if (options.MeshFormat != EMeshFormat.Gltf2)
-						throw new NotSupportedException($"mesh format {options.MeshFormat}");
 					var path = PathOf(mesh, ".glb");
 					GltfMeshWriter.Write(mesh, path, options, this);
 					_written.Add(path);
@@ -117,8 +115,6 @@ namespace CUE4Parse_Conversion
 		{
 			if (_cache.GetTexturePath(texture) is { } done)
 				return done;
-			if (options.TextureFormat != ETextureFormat.Png)
-				throw new NotSupportedException($"texture format {options.TextureFormat}");
 			var path = PathOf(texture, ".png");
 			TextureWriter.WritePng(texture, path);
 			_cache.CacheTexturePath(texture, path);

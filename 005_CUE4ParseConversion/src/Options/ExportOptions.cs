@@ -5,8 +5,8 @@ using CUE4Parse_Conversion.Writers.UEFormat.Enums;
 namespace CUE4Parse_Conversion.Options
 {
     /// <summary>
-    /// What an export session writes and how; the session reads the mesh and texture formats, the
-    /// material depth and the material and disabled-section switches.
+    /// What an export session writes and how; the session reads the material depth and the material
+    /// and disabled-section switches (meshes are always glTF 2, textures PNG).
     /// </summary>
     public sealed class ExportOptions
     {
@@ -14,15 +14,11 @@ namespace CUE4Parse_Conversion.Options
             ETextureFormat textureFormat, int scalePercent, bool exportSockets, bool exportAllLods, EMaterialDepth materialDepth,
             bool exportMaterials, bool includeDisabledMeshSections, bool exportAnimations, EFileCompressionFormat compressionFormat)
         {
-            MeshFormat = meshFormat;
-            TextureFormat = textureFormat;
             MaterialDepth = materialDepth;
             ExportMaterials = exportMaterials;
             IncludeDisabledMeshSections = includeDisabledMeshSections;
         }
 
-        public EMeshFormat MeshFormat { get; }
-        public ETextureFormat TextureFormat { get; }
         public EMaterialDepth MaterialDepth { get; }
         public bool ExportMaterials { get; }
         public bool IncludeDisabledMeshSections { get; }
