@@ -1,11 +1,11 @@
 // Stand-in for the Unreal asset library's mappings file reader: the stand-in's packages carry their own
-// property names, so the file is only read, as the real reader must before anything loads.
+// property names, so the file only has to exist, as the real reader needs it before anything loads.
 namespace CUE4Parse.MappingsProvider.Usmap;
 
 public class FileUsmapTypeMappingsProvider
 {
     public FileUsmapTypeMappingsProvider(string path, StringComparer pathComparer)
     {
-        File.ReadAllBytes(path);
+        if (!File.Exists(path)) throw new FileNotFoundException("mappings file not found", path);
     }
 }
