@@ -106,7 +106,8 @@ public class SfextractTests
         var (code, _, _, outDir) = RunOn(Path.Combine(Sample, "paks"), "-", "--anim", "A_Soldier_Wave");
 
         Assert.Equal(0, code);
-        var anim = Json(Path.Combine(outDir, "A_Soldier_Wave.anim.json"))["anims"]![0]!;
+        var anims = Json(Path.Combine(outDir, "A_Soldier_Wave.anim.json"))["anims"]!;
+        var anim = anims[0]!;
         Assert.Equal(["root", "spine_01"], anim["bones"]!.AsArray().Select(b => (string)b![0]!));
         Assert.Equal(100f, (float)anim["refPose"]![1]![6]!);
         var sequence = anim["sequences"]![0]!;
@@ -114,6 +115,10 @@ public class SfextractTests
         // 70 rotation keys, capped at 64
         Assert.Equal([64, 1], sequence["tracks"]!.AsArray().Select(t => t!["q"]!.AsArray().Count));
         Assert.Equal(["Blink", "Smile"], anim["curves"]!.AsArray().Select(c => (string)c!));
+        // the pose asset's entry expands its own properties; the skeleton it names stays a path
+        var pose = anims.AsArray().Single(a => (string)a!["type"]! == "PoseAsset")!["props"]!;
+        Assert.Equal(["Blink", "Smile"], pose["PoseNames"]!.AsArray().Select(n => (string)n!));
+        Assert.Equal("<Skeleton> /Game/Characters/Soldier/Anims/A_Soldier_Wave.SKEL_Soldier", (string)pose["Skeleton"]!);
     }
 
     [Fact]

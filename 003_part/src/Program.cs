@@ -280,13 +280,15 @@ static async Task<int> Run(string[] args)
                     }
                     else
                     {
-                        item["props"] = ToJson(u, 3,
+                        // The entry's own asset is expanded; animation assets met inside it stay
+                        // type-and-path strings.
+                        item["props"] = Expand(u, 3,
                             new HashSet<UObject>(),
                             new List<UObject>());
                         // Pose assets are converted again two levels deeper, replacing the shallow
                         // dump, so their pose data is reached.
                         if (u.ExportType == "PoseAsset")
-                            item["props"] = ToJson(u, 5, new HashSet<UObject>(), new List<UObject>());
+                            item["props"] = Expand(u, 5, new HashSet<UObject>(), new List<UObject>());
                     }
                 }
                 catch (Exception e) { item["error"] = e.Message; }
@@ -656,8 +658,8 @@ static JsonNode? ToJson(object? v, int depth, HashSet<UObject> seen, List<UObjec
             // ANIM ASSETS: record the asset and return only its path
             switch (u.ExportType)
             {
-                // Animation-type objects are never expanded; they are only recorded in found once
-                // and returned as a path string.
+                // Animation-type objects met here are not expanded; they are only recorded in found
+                // once and returned as a path string. An "anims" entry expands its own via Expand.
                 case "AnimSequence":
                 case "PhysicsAsset":
                 case "BlendSpace1D":
@@ -673,10 +675,7 @@ static JsonNode? ToJson(object? v, int depth, HashSet<UObject> seen, List<UObjec
             // seen stops cycles and repeats: an object already expanded, or reached at depth zero,
             // becomes a type-and-path string.
             if (depth <= 0 || !seen.Add(u)) return "<" + u.ExportType + "> " + u.GetPathName();
-            var o = new JsonObject { ["$type"] = u.ExportType, ["$path"] = u.GetPathName() };
-            foreach (var p in u.Properties)
-                o[p.Name.Text] = ToJson(p.Tag?.GenericValue, depth - 1, seen, found);
-            return o;
+            return Expand(u, depth, seen, found);
         case FStructFallback s:
             var so = new JsonObject();
             foreach (var p in s.Properties)
@@ -722,6 +721,15 @@ static JsonNode? ToJson(object? v, int depth, HashSet<UObject> seen, List<UObjec
         default:
             return v.ToString();
     }
+}
+
+// one object's type, path and properties, each property converted one level shallower
+static JsonObject Expand(UObject u, int depth, HashSet<UObject> seen, List<UObject> found)
+{
+    var o = new JsonObject { ["$type"] = u.ExportType, ["$path"] = u.GetPathName() };
+    foreach (var p in u.Properties)
+        o[p.Name.Text] = ToJson(p.Tag?.GenericValue, depth - 1, seen, found);
+    return o;
 }
 
 // Layout is rotation quaternion XYZW, translation XYZ, scale XYZ: ten numbers per transform.
