@@ -424,7 +424,7 @@ static async Task<int> Run(string[] args)
                                                     tex[pn] = tp.AssetPathName.Text;
                                                     try { var texo = tp.Load();
                                                         if (texo != null) session.Add(texo); }
-                                                    catch { }
+                                                    catch (Exception e) { missing.Add($"texture {tp.AssetPathName}: {e.Message}"); }
                                                 }
                                             }
                                         if (m.TryGetValue<FStructFallback[]>(out var fs, "FloatParams"))
@@ -535,6 +535,7 @@ static async Task<int> Run(string[] args)
             meta["files"] = files;
             // An item counts as ok only if at least one part resolved a skeletal mesh.
             meta["ok"] = parts.Any(x => x!["mesh"] != null);
+            if (!meta["ok"]!.GetValue<bool>()) failures++;
         }
         catch (Exception e)
         {
