@@ -38,6 +38,7 @@ internal static class TexturePrep
 
         var slots = new List<object>();
         var warnings = new List<string>();
+        var prepared = 0;
         if (!root.TryGetProperty("source", out source) || !source.TryGetProperty("textures", out var textures) ||
             textures.ValueKind != JsonValueKind.Array)
         {
@@ -122,9 +123,9 @@ internal static class TexturePrep
                     }
                     else
                     {
-                        Image<Rgba32>? rough = LoadGray(Src("roughness", sourceDir, entry), warnings, slot, "roughness");
-                        Image<Rgba32>? metal = LoadGray(Src("metallic", sourceDir, entry), warnings, slot, "metallic");
-                        Image<Rgba32>? ao = LoadGray(Src("ao", sourceDir, entry), warnings, slot, "ao");
+                        using Image<Rgba32>? rough = LoadGray(Src("roughness", sourceDir, entry), warnings, slot, "roughness");
+                        using Image<Rgba32>? metal = LoadGray(Src("metallic", sourceDir, entry), warnings, slot, "metallic");
+                        using Image<Rgba32>? ao = LoadGray(Src("ao", sourceDir, entry), warnings, slot, "ao");
                         if (rough != null || metal != null || ao != null)
                         {
                             // Width and height are maxed independently, so maps of 1024x2048 and
@@ -153,7 +154,9 @@ internal static class TexturePrep
                             how = "flat default (roughness 0.6, metallic 0)";
                         }
                     }
-                    // Every branch above assigns packed, so it is non-null here.
+                    // Every branch above assigns packed, so it is non-null here; the using releases it
+                    // even when resizing or saving throws.
+                    using var packedImage = packed!;
                     Shrink(packed!, maxSize);
                     packed!.SaveAsPng(Path.Combine(outDir, outOrm));
                     record["orm"] = outOrm;
@@ -162,6 +165,7 @@ internal static class TexturePrep
 
                     if (Src("emissive", sourceDir, entry) != null)
                         warnings.Add($"{slot}: emissive texture ignored, the master material has no emissive input");
+                    prepared++;
                 }
                 catch (Exception ex) { warnings.Add($"{slot}: {ex.Message}"); }
                 // The record is added even after a failure in the try block, holding only the
@@ -175,9 +179,9 @@ internal static class TexturePrep
                 Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
         foreach (var w in warnings) Console.WriteLine($"  warning: {w}");
         Console.WriteLine($"done {slots.Count} slots, {warnings.Count} warnings");
-        // Every entry that had a non-empty slot counts here, so 3 is returned only when no such
-        // entry was seen.
-        return slots.Count > 0 ? 0 : 3;
+        // A slot counts as prepared once all its maps were written, so 3 is returned when every
+        // entry was skipped or failed.
+        return prepared > 0 ? 0 : 3;
     }
 
     /// <summary>
