@@ -161,7 +161,6 @@ internal static class TexturePrep
                     packed!.SaveAsPng(Path.Combine(outDir, outOrm));
                     record["orm"] = outOrm;
                     Console.WriteLine($"{slot}: orm {packed.Width}x{packed.Height} {how} -> {outOrm}");
-                    packed.Dispose();
 
                     if (Src("emissive", sourceDir, entry) != null)
                         warnings.Add($"{slot}: emissive texture ignored, the master material has no emissive input");
