@@ -12,8 +12,8 @@ public partial class BlueprintActorDto
     /// </summary>
     internal BlueprintActorDto(UBlueprintGeneratedClass blueprint, HashSet<string> ancestry, int depth) : base(blueprint)
     {
-        var a = new ActorContext { blueprint = blueprint, self = this, depth = depth, ancestry = ancestry };
-        var b = new HierarchyState
+        var actor = new ActorContext { blueprint = blueprint, self = this, depth = depth, ancestry = ancestry };
+        var state = new HierarchyState
         {
             nativeByName = new(StringComparer.Ordinal),
             byTemplatePtr = [],
@@ -24,10 +24,10 @@ public partial class BlueprintActorDto
             scsByName = new(StringComparer.Ordinal),
             classKey = blueprint.GetPathName(),
         };
-        b.chain = CollectClassChain(ref a);
-        BuildNativeComponents(ref a, ref b);
-        CollectOverrides(ref b);
-        WalkConstructionScripts(ref a, ref b);
-        RootComponent = b.root;
+        state.chain = CollectClassChain(ref actor);
+        BuildNativeComponents(ref actor, ref state);
+        CollectOverrides(ref state);
+        WalkConstructionScripts(ref actor, ref state);
+        RootComponent = state.root;
     }
 }

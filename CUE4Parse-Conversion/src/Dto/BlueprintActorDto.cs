@@ -45,25 +45,25 @@ public partial class BlueprintActorDto : ActorDto
 
     public BlueprintActorDto(UBlueprintGeneratedClass blueprint) : this(blueprint, [], 0) {}
     private const int MaxChildActorDepth = 8;
-    private List<UBlueprintGeneratedClass> CollectClassChain(ref ActorContext a)
+    private List<UBlueprintGeneratedClass> CollectClassChain(ref ActorContext actor)
     {
         var items = new List<UBlueprintGeneratedClass>();
         var seen = new HashSet<string>(StringComparer.Ordinal);
         // Walks SuperStruct upward from the blueprint, most-derived class first; the path set
         // stops the loop if a parent chain cycles back, and a parent that is not a blueprint class
         // ends the chain.
-        for (var current = a.blueprint; current is not null && seen.Add(current.GetPathName()); current = current.SuperStruct is { IsNull: false } superPtr && superPtr.TryLoad<UBlueprintGeneratedClass>(out var b) ? b : null)
+        for (var current = actor.blueprint; current is not null && seen.Add(current.GetPathName()); current = current.SuperStruct is { IsNull: false } superPtr && superPtr.TryLoad<UBlueprintGeneratedClass>(out var parent) ? parent : null)
         {
             items.Add(current);
         }
         return items;
     }
 
-    private void BuildNativeComponents(ref ActorContext a, ref HierarchyState b)
+    private void BuildNativeComponents(ref ActorContext actor, ref HierarchyState state)
     {
         var nativePackagePtrsByName = new Dictionary<string, FPackageIndex>(StringComparer.Ordinal);
         UObject? cdo = null;
-        foreach (var blueprint in b.chain)
+        foreach (var blueprint in state.chain)
         {
             var cdoPtr = blueprint.ClassDefaultObject;
             if (cdoPtr == null || cdoPtr.IsNull)
@@ -108,8 +108,8 @@ public partial class BlueprintActorDto : ActorDto
             if (ComponentDto.Create(packagePtr, this) is SceneComponentDto c)
             {
                 scenes.Add(c);
-                b.nativeByName[name] = c;
-                b.byTemplatePtr[packagePtr] = c;
+                state.nativeByName[name] = c;
+                state.byTemplatePtr[packagePtr] = c;
             }
         }
 
@@ -118,7 +118,7 @@ public partial class BlueprintActorDto : ActorDto
         {
             var parentPtr = scene._attachParent;
             if (parentPtr != null && !parentPtr.IsNull &&
-                b.nativeByName.TryGetValue(parentPtr.Name, out var parent) && parent != scene)
+                state.nativeByName.TryGetValue(parentPtr.Name, out var parent) && parent != scene)
             {
                 parent.Children.Add(scene);
                 parented.Add(scene);
@@ -128,29 +128,29 @@ public partial class BlueprintActorDto : ActorDto
         var rootPtr = cdo?.GetOrDefault<FPackageIndex>("RootComponent");
         if (rootPtr != null && !rootPtr.IsNull)
         {
-            b.nativeByName.TryGetValue(rootPtr.Name, out b.root);
+            state.nativeByName.TryGetValue(rootPtr.Name, out state.root);
         }
         // Without a named root, the first component with no parent becomes root; the rest of the
         // unparented ones hang under it.
-        b.root ??= scenes.FirstOrDefault(c => !parented.Contains(c));
-        if (b.root is null) return;
+        state.root ??= scenes.FirstOrDefault(c => !parented.Contains(c));
+        if (state.root is null) return;
 
         foreach (var sc in scenes)
         {
-            if (!ReferenceEquals(sc, b.root) && !parented.Contains(sc))
+            if (!ReferenceEquals(sc, state.root) && !parented.Contains(sc))
             {
-                b.root.Children.Add(sc);
+                state.root.Children.Add(sc);
             }
         }
     }
 
-    private static void CollectOverrides(ref HierarchyState a)
+    private static void CollectOverrides(ref HierarchyState state)
     {
         // Runs from the topmost parent down, so a subclass's record overwrites its ancestor's
         // record for the same key.
-        for (var i = a.chain.Count - 1; i >= 0; i--)
+        for (var i = state.chain.Count - 1; i >= 0; i--)
         {
-            if (a.chain[i].InheritableComponentHandler?.Load<UInheritableComponentHandler>() is not { } handler)
+            if (state.chain[i].InheritableComponentHandler?.Load<UInheritableComponentHandler>() is not { } handler)
             {
                 continue;
             }
@@ -165,24 +165,24 @@ public partial class BlueprintActorDto : ActorDto
                 var key = record.ComponentKey;
                 if (key.AssociatedGuid.IsValid())
                 {
-                    a.overridesByGuid[key.AssociatedGuid] = template;
+                    state.overridesByGuid[key.AssociatedGuid] = template;
                 }
 
                 if (key.OwnerClass?.Name is { } owner && !key.SCSVariableName.IsNone)
                 {
-                    a.overridesByKey[(owner, key.SCSVariableName.Text)] = template;
+                    state.overridesByKey[(owner, key.SCSVariableName.Text)] = template;
                 }
             }
         }
     }
 
-    private void WalkConstructionScripts(ref ActorContext a, ref HierarchyState b)
+    private void WalkConstructionScripts(ref ActorContext actor, ref HierarchyState state)
     {
         // Parents run first so their nodes exist as targets when a subclass node names them as
         // parent.
-        for (var i = b.chain.Count - 1; i >= 0; i--)
+        for (var i = state.chain.Count - 1; i >= 0; i--)
         {
-            var blueprint = b.chain[i];
+            var blueprint = state.chain[i];
             if (blueprint.SimpleConstructionScript?.Load<USimpleConstructionScript>() is not { } script)
             {
                 continue;
@@ -197,20 +197,20 @@ public partial class BlueprintActorDto : ActorDto
                 }
 
                 visitedAnyRoot = true;
-                VisitNode(rootNode, blueprint, null, ref a, ref b);
+                VisitNode(rootNode, blueprint, null, ref actor, ref state);
             }
 
             // The default scene root is only used when the script has no usable root nodes and
             // nothing else has claimed the root.
-            if (!visitedAnyRoot && b.root is null && script.DefaultSceneRootNode is { IsNull: false } defaultSceneRoot)
+            if (!visitedAnyRoot && state.root is null && script.DefaultSceneRootNode is { IsNull: false } defaultSceneRoot)
             {
-                VisitNode(defaultSceneRoot, blueprint, null, ref a, ref b);
+                VisitNode(defaultSceneRoot, blueprint, null, ref actor, ref state);
             }
         }
     }
 
     private void VisitNode(FPackageIndex nodePtr, UBlueprintGeneratedClass owner,
-        SceneComponentDto? parentFromRecursion, ref ActorContext a, ref HierarchyState b)
+        SceneComponentDto? parentFromRecursion, ref ActorContext actor, ref HierarchyState state)
     {
         var context = new NodeContext
         {
@@ -218,50 +218,50 @@ public partial class BlueprintActorDto : ActorDto
         };
         // A node already visited, or one that fails to load, is skipped, so shared or cyclic child
         // links are walked once.
-        if (!b.visitedNodes.Add(nodePtr) || !nodePtr.TryLoad(out context.node))
+        if (!state.visitedNodes.Add(nodePtr) || !nodePtr.TryLoad(out context.node))
         {
             return;
         }
 
         var variableName = context.node.InternalVariableName.Text;
-        var templatePtr = ResolveTemplate(context.node, context.owner.Name, variableName, ref b);
+        var templatePtr = ResolveTemplate(context.node, context.owner.Name, variableName, ref state);
         if (templatePtr == null || templatePtr.IsNull)
         {
             CUE4ParseLog.Log.Warning("Node {NodeName} has no component template, skipping", variableName);
             // Children of a node without a template still get visited, attached to this node's
             // parent instead.
-            VisitChildNodes(parentFromRecursion, ref a, ref b, ref context);
+            VisitChildNodes(parentFromRecursion, ref actor, ref state, ref context);
             return;
         }
 
         // A template already built, such as a native component, is reused, so only its child nodes
         // get visited again.
-        if (!b.byTemplatePtr.TryGetValue(templatePtr, out var sceneComponent))
+        if (!state.byTemplatePtr.TryGetValue(templatePtr, out var sceneComponent))
         {
             if (ComponentDto.Create(templatePtr, this) is not SceneComponentDto scene)
             {
-                VisitChildNodes(parentFromRecursion, ref a, ref b, ref context);
+                VisitChildNodes(parentFromRecursion, ref actor, ref state, ref context);
                 return;
             }
 
             sceneComponent = scene;
-            var parent = ResolveParent(context.node, parentFromRecursion, ref b);
+            var parent = ResolveParent(context.node, parentFromRecursion, ref state);
             // The first component with no resolved parent becomes root; later parentless ones
             // attach under that root.
-            if (b.root is null && parent is null)
+            if (state.root is null && parent is null)
             {
-                b.root = sceneComponent;
+                state.root = sceneComponent;
             }
             else
             {
-                (parent ?? b.root)?.Children.Add(sceneComponent);
+                (parent ?? state.root)?.Children.Add(sceneComponent);
             }
 
-            b.byTemplatePtr[templatePtr] = sceneComponent;
-            b.scsByVariable[(context.owner.Name, variableName)] = sceneComponent;
+            state.byTemplatePtr[templatePtr] = sceneComponent;
+            state.scsByVariable[(context.owner.Name, variableName)] = sceneComponent;
             // TryAdd keeps the first component seen with a name; the owner-qualified map above
             // keeps the last.
-            b.scsByName.TryAdd(variableName, sceneComponent);
+            state.scsByName.TryAdd(variableName, sceneComponent);
             switch (templatePtr.Load())
             {
                 // Nested prefab: recurse into its class so the sub-tree rides on the component
@@ -269,7 +269,7 @@ public partial class BlueprintActorDto : ActorDto
                     if (childActor.GetOrDefault<FPackageIndex>("ChildActorClass") is { IsNull: false } classPtr &&
                         classPtr.TryLoad<UBlueprintGeneratedClass>(out var childClass))
                     {
-                        AttachChildActor(childClass, sceneComponent, ref a, ref b);
+                        AttachChildActor(childClass, sceneComponent, ref actor, ref state);
                     }
                     break;
                 // Typed comps that self-host a prefab (e.g. DBD map spawners that wrap an SCS tree)
@@ -277,23 +277,23 @@ public partial class BlueprintActorDto : ActorDto
                 {
                     if (FActorSpawnerVisualization.GetBlueprint(comp) is { } childBlueprint)
                     {
-                        AttachChildActor(childBlueprint, sceneComponent, ref a, ref b);
+                        AttachChildActor(childBlueprint, sceneComponent, ref actor, ref state);
                     }
                     break;
                 }
             }
         }
 
-        VisitChildNodes(sceneComponent, ref a, ref b, ref context);
+        VisitChildNodes(sceneComponent, ref actor, ref state, ref context);
     }
 
-    private void VisitChildNodes(SceneComponentDto? parent, ref ActorContext a, ref HierarchyState b, ref NodeContext c)
+    private void VisitChildNodes(SceneComponentDto? parent, ref ActorContext actor, ref HierarchyState state, ref NodeContext context)
     {
-        foreach (var childPtr in c.node.ChildNodes)
+        foreach (var childPtr in context.node.ChildNodes)
         {
             if (childPtr is { IsNull: false })
             {
-                VisitNode(childPtr, c.owner, parent, ref a, ref b);
+                VisitNode(childPtr, context.owner, parent, ref actor, ref state);
             }
         }
     }
@@ -302,14 +302,14 @@ public partial class BlueprintActorDto : ActorDto
     /// An inherited override by GUID beats one by owner and variable name, and both beat the node's
     /// own template.
     /// </summary>
-    private static FPackageIndex? ResolveTemplate(USCS_Node node, string ownerName, string variableName, ref HierarchyState a)
+    private static FPackageIndex? ResolveTemplate(USCS_Node node, string ownerName, string variableName, ref HierarchyState state)
     {
-        if (node.VariableGuid.IsValid() && a.overridesByGuid.TryGetValue(node.VariableGuid, out var byGuid))
+        if (node.VariableGuid.IsValid() && state.overridesByGuid.TryGetValue(node.VariableGuid, out var byGuid))
         {
             return byGuid;
         }
 
-        if (a.overridesByKey.TryGetValue((ownerName, variableName), out var byKey))
+        if (state.overridesByKey.TryGetValue((ownerName, variableName), out var byKey))
         {
             return byKey;
         }
@@ -317,7 +317,7 @@ public partial class BlueprintActorDto : ActorDto
         return node.ComponentTemplate;
     }
 
-    private static SceneComponentDto? ResolveParent(USCS_Node node, SceneComponentDto? parentFromRecursion, ref HierarchyState a)
+    private static SceneComponentDto? ResolveParent(USCS_Node node, SceneComponentDto? parentFromRecursion, ref HierarchyState state)
     {
         // With no parent name recorded, the parent is the enclosing node in the tree walk.
         if (node.GetOrDefault<FName?>("ParentComponentOrVariableName") is not { IsNone: false } parentName)
@@ -328,7 +328,7 @@ public partial class BlueprintActorDto : ActorDto
         var name = parentName.Text;
         if (node.GetOrDefault<bool>("bIsParentComponentNative"))
         {
-            if (a.nativeByName.TryGetValue(name, out var nativeParent))
+            if (state.nativeByName.TryGetValue(name, out var nativeParent))
             {
                 return nativeParent;
             }
@@ -338,17 +338,17 @@ public partial class BlueprintActorDto : ActorDto
             // Lookup order for a non-native parent: owner-qualified name, bare name, then native
             // name.
             if (node.GetOrDefault<FName?>("ParentComponentOwnerClassName") is { IsNone: false } ownerClass &&
-                a.scsByVariable.TryGetValue((ownerClass.Text, name), out var qualifiedParent))
+                state.scsByVariable.TryGetValue((ownerClass.Text, name), out var qualifiedParent))
             {
                 return qualifiedParent;
             }
 
-            if (a.scsByName.TryGetValue(name, out var scsParent))
+            if (state.scsByName.TryGetValue(name, out var scsParent))
             {
                 return scsParent;
             }
 
-            if (a.nativeByName.TryGetValue(name, out var nativeFallback))
+            if (state.nativeByName.TryGetValue(name, out var nativeFallback))
             {
                 return nativeFallback;
             }
@@ -361,10 +361,10 @@ public partial class BlueprintActorDto : ActorDto
     }
 
     private void AttachChildActor(UBlueprintGeneratedClass childClass, SceneComponentDto component,
-        ref ActorContext a, ref HierarchyState b)
+        ref ActorContext actor, ref HierarchyState state)
     {
         // Depth counts child actor nesting; at 8 no deeper child actor is built.
-        if (a.depth >= MaxChildActorDepth)
+        if (actor.depth >= MaxChildActorDepth)
         {
             CUE4ParseLog.Log.Warning("Child actor depth limit reached at {Component}", component.Name);
             return;
@@ -372,14 +372,14 @@ public partial class BlueprintActorDto : ActorDto
 
         var childKey = childClass.GetPathName();
         // A class already in the ancestry chain would recurse forever, so it is skipped.
-        if (childKey == b.classKey || a.ancestry.Contains(childKey))
+        if (childKey == state.classKey || actor.ancestry.Contains(childKey))
         {
             CUE4ParseLog.Log.Warning("Child actor {Class} would recurse into itself, skipping", childClass.Name);
             return;
         }
 
         // The child carries this class's ancestry plus this class, one level deeper.
-        var childDto = new BlueprintActorDto(childClass, [..a.ancestry, b.classKey], a.depth + 1);
+        var childDto = new BlueprintActorDto(childClass, [..actor.ancestry, state.classKey], actor.depth + 1);
         if (childDto.RootComponent is not { } childRoot)
         {
             // A child with no root component has nothing to attach and is disposed.
