@@ -32,7 +32,7 @@ public sealed partial class DeadByDaylightMapDto
 			if (blueprintActor.RootComponent is not null)
 			{
 				blueprintActor.RootComponent.Transform = FTransform.Identity;
-				Apply(blueprintActor.RootComponent, ref state);
+				ApplyVariations(blueprintActor.RootComponent, ref state);
 				ApplyActivation(blueprintActor.RootComponent, ref state);
 				RootComponent.AttachedActors.Add(blueprintActor);
 			}

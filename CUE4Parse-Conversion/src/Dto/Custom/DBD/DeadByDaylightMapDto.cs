@@ -1,11 +1,15 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using CUE4Parse.GameTypes.DBD.Assets.Exports.Components;
 using CUE4Parse.GameTypes.DBD.Objects.ProceduralMaps.Blueprints;
 using CUE4Parse.GameTypes.DBD.Objects.ProceduralMaps.Layout;
 using CUE4Parse.GameTypes.DBD.Objects.ProceduralMaps.Layout.Tiles;
+using CUE4Parse.UE4.Assets.Exports.Component;
 using CUE4Parse.UE4.Assets.Exports.Paper2D;
+using CUE4Parse.UE4.Objects.Core.Math;
+using CUE4Parse.UE4.Objects.Engine;
 namespace CUE4Parse_Conversion.Dto.Custom.DBD;
 
 /// <summary>
@@ -100,8 +104,8 @@ public sealed partial class DeadByDaylightMapDto : SceneDto
 
 	private sealed class PlacedBlueprintActor : ActorDto
 	{
-		public PlacedBlueprintActor(string name, CUE4Parse.UE4.Objects.Engine.UBlueprintGeneratedClass blueprint, CUE4Parse.UE4.Objects.Core.Math.FTransform transform, CancellationToken ct,
-			System.Collections.Generic.IReadOnlyDictionary<string, bool>? activation = null) : base(blueprint)
+		public PlacedBlueprintActor(string name, UBlueprintGeneratedClass blueprint, FTransform transform, CancellationToken ct,
+			IReadOnlyDictionary<string, bool>? activation = null) : base(blueprint)
 		{
 			ct.ThrowIfCancellationRequested();
 			Name = name;
@@ -112,12 +116,12 @@ public sealed partial class DeadByDaylightMapDto : SceneDto
 			// Component names are read only when there is activation or pose data to match
 			// against.
 			var componentNames = activation is null && pose.Count == 0 ? null
-				: FProceduralComponentReader.ReadNamedComponents<CUE4Parse.UE4.Assets.Exports.Component.USceneComponent>(blueprint)
+				: FProceduralComponentReader.ReadNamedComponents<USceneComponent>(blueprint)
 					.ToDictionary(entry => entry.Component.Name, entry => entry.Name, StringComparer.Ordinal);
 			var blueprintActor = new BlueprintActorDto(blueprint);
 			if (blueprintActor.RootComponent is not null)
 			{
-				blueprintActor.RootComponent.Transform = CUE4Parse.UE4.Objects.Core.Math.FTransform.Identity;
+				blueprintActor.RootComponent.Transform = FTransform.Identity;
 				if (componentNames is not null)
 					ApplyComponentState(blueprintActor.RootComponent, activation, pose, componentNames);
 				RootComponent.AttachedActors.Add(blueprintActor);
@@ -130,16 +134,16 @@ public sealed partial class DeadByDaylightMapDto : SceneDto
 		/// does not affect what was applied below it.
 		/// </summary>
 		internal static void ApplyComponentState(SceneComponentDto component,
-			System.Collections.Generic.IReadOnlyDictionary<string, bool>? activation,
-			System.Collections.Generic.IReadOnlyDictionary<string, CUE4Parse.UE4.Objects.Core.Math.FTransform> pose,
-			System.Collections.Generic.Dictionary<string, string> componentNames)
+			IReadOnlyDictionary<string, bool>? activation,
+			IReadOnlyDictionary<string, FTransform> pose,
+			Dictionary<string, string> componentNames)
 		{
 			foreach (var child in component.Children) ApplyComponentState(child, activation, pose, componentNames);
 			// Components without a mapped name keep their own name, and the generated variable
 			// suffix is trimmed so keys match the blueprint's variable names.
 			var name = componentNames.GetValueOrDefault(component.Name, component.Name);
-			if (name.EndsWith(CUE4Parse.UE4.Assets.Exports.Component.USceneComponent.GeneratedVariableSuffix, StringComparison.Ordinal))
-				name = name[..^CUE4Parse.UE4.Assets.Exports.Component.USceneComponent.GeneratedVariableSuffix.Length];
+			if (name.EndsWith(USceneComponent.GeneratedVariableSuffix, StringComparison.Ordinal))
+				name = name[..^USceneComponent.GeneratedVariableSuffix.Length];
 			if (pose.TryGetValue(name, out var transform)) component.Transform = transform;
 			// Missing activation data or an unlisted name means active; only an explicit false
 			// clears the attached actors.
@@ -151,13 +155,13 @@ public sealed partial class DeadByDaylightMapDto : SceneDto
 
 	private sealed partial class PlacedTileActor : ActorDto
 	{
-		internal static void Apply(SceneComponentDto component,
+		internal static void ApplyVariations(SceneComponentDto component,
 			ref TileState state)
 		{
-			foreach (var child in component.Children) Apply(child, ref state);
+			foreach (var child in component.Children) ApplyVariations(child, ref state);
 			var name = state.componentNames.GetValueOrDefault(component.Name, component.Name);
-			if (name.EndsWith(CUE4Parse.UE4.Assets.Exports.Component.USceneComponent.GeneratedVariableSuffix, StringComparison.Ordinal))
-				name = name[..^CUE4Parse.UE4.Assets.Exports.Component.USceneComponent.GeneratedVariableSuffix.Length];
+			if (name.EndsWith(USceneComponent.GeneratedVariableSuffix, StringComparison.Ordinal))
+				name = name[..^USceneComponent.GeneratedVariableSuffix.Length];
 			// A component with a variation has its attached actors replaced by a fresh instance of
 			// the variant blueprint.
 			if (!state.variations.TryGetValue(name, out var variation)) return;
@@ -166,7 +170,7 @@ public sealed partial class DeadByDaylightMapDto : SceneDto
 			var blueprintActor = new BlueprintActorDto(variation, [state.placement.Tile.Blueprint.GetPathName()], 1);
 			if (blueprintActor.RootComponent is not null)
 			{
-				blueprintActor.RootComponent.Transform = CUE4Parse.UE4.Objects.Core.Math.FTransform.Identity;
+				blueprintActor.RootComponent.Transform = FTransform.Identity;
 				component.AttachedActors.Add(blueprintActor);
 			}
 			else blueprintActor.Dispose();
@@ -177,8 +181,8 @@ public sealed partial class DeadByDaylightMapDto : SceneDto
 		{
 			foreach (var child in component.Children) ApplyActivation(child, ref state);
 			var name = state.componentNames.GetValueOrDefault(component.Name, component.Name);
-			if (name.EndsWith(CUE4Parse.UE4.Assets.Exports.Component.USceneComponent.GeneratedVariableSuffix, StringComparison.Ordinal))
-				name = name[..^CUE4Parse.UE4.Assets.Exports.Component.USceneComponent.GeneratedVariableSuffix.Length];
+			if (name.EndsWith(USceneComponent.GeneratedVariableSuffix, StringComparison.Ordinal))
+				name = name[..^USceneComponent.GeneratedVariableSuffix.Length];
 			if (!state.activation.TryGetValue(name, out var active)) return;
 			if (!active)
 			{
@@ -201,20 +205,19 @@ public sealed partial class DeadByDaylightMapDto : SceneDto
 			var blueprintActor = new BlueprintActorDto(blueprint, [state.placement.Tile.Blueprint.GetPathName()], 1);
 			if (blueprintActor.RootComponent is not null)
 			{
-				blueprintActor.RootComponent.Transform = CUE4Parse.UE4.Objects.Core.Math.FTransform.Identity;
+				blueprintActor.RootComponent.Transform = FTransform.Identity;
 				component.AttachedActors.Add(blueprintActor);
 			}
 			else blueprintActor.Dispose();
 		}
 
-		[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
 		internal struct TileState
 		{
-			public CUE4Parse.GameTypes.DBD.Objects.ProceduralMaps.Layout.Tiles.FProceduralTilePlacement placement;
-			public System.Collections.Generic.Dictionary<string, string> componentNames;
-			public System.Collections.Generic.IReadOnlyDictionary<string, CUE4Parse.UE4.Objects.Engine.UBlueprintGeneratedClass> variations;
-			public System.Collections.Generic.IReadOnlyDictionary<string, bool> activation;
-			public System.Collections.Generic.IReadOnlyList<(string Name, CUE4Parse.GameTypes.DBD.Assets.Exports.Components.UActorSpawner Component, CUE4Parse.UE4.Objects.Core.Math.FTransform RelativeTransform)> spawners;
+			public FProceduralTilePlacement placement;
+			public Dictionary<string, string> componentNames;
+			public IReadOnlyDictionary<string, UBlueprintGeneratedClass> variations;
+			public IReadOnlyDictionary<string, bool> activation;
+			public IReadOnlyList<(string Name, UActorSpawner Component, FTransform RelativeTransform)> spawners;
 		}
 	}
 }
