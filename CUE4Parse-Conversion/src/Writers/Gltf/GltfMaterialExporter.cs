@@ -5,6 +5,7 @@ using CUE4Parse;
 using CUE4Parse.UE4.Assets.Exports.Material;
 using CUE4Parse.UE4.Objects.UObject;
 using CUE4Parse_Conversion.Dto;
+using CUE4Parse_Conversion.Formats.Materials;
 using CUE4Parse_Conversion.Options;
 
 namespace CUE4Parse_Conversion.Writers.Gltf;
@@ -19,13 +20,13 @@ internal sealed class GltfMaterialExporter
 	{
 		_options = options;
 		_session = session;
-		MaterialFormat = new Formats.Materials.GltfMaterialFormat(options, session);
+		_materialFormat = new GltfMaterialFormat(options, session);
 		_materials = new Dictionary<UMaterialInterface, MaterialBuilder>();
 	}
 
 	private readonly ExportOptions _options;
 	private readonly ExportSession _session;
-	private readonly Formats.Materials.GltfMaterialFormat MaterialFormat;
+	private readonly GltfMaterialFormat _materialFormat;
 	private readonly Dictionary<UMaterialInterface, MaterialBuilder> _materials;
 
 	/// <summary>
@@ -54,7 +55,7 @@ internal sealed class GltfMaterialExporter
 					// keep that name, not their own.
 					var builder = CreateMaterial(explicitName);
 					var mat = _session.ResolveMaterial(material, _options.MaterialDepth);
-					MaterialFormat.Apply(mat, builder);
+					_materialFormat.Apply(mat, builder);
 					// Stored only after Apply succeeds, so a material whose conversion threw is
 					// retried on the next slot instead of reusing a half-filled builder.
 					_materials[material] = builder;

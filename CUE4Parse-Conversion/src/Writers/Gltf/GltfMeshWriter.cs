@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Numerics;
 using System.Runtime.InteropServices;
@@ -54,7 +55,7 @@ internal static class GltfMeshWriter
 		}
 
 		model.UseScene("Default").CreateNode(mesh.Name).Mesh = gltfMesh;
-		System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
+		Directory.CreateDirectory(Path.GetDirectoryName(path)!);
 		model.SaveGLB(path);
 	}
 
