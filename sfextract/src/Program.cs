@@ -27,6 +27,7 @@ using CUE4Parse.UE4.Versions;
 using CUE4Parse_Conversion;
 using CUE4Parse_Conversion.Animations;
 using CUE4Parse_Conversion.Options;
+using CUE4Parse_Conversion.Writers.UEFormat.Enums;
 
 // Headless exporter: every cosmetic definition (and its character parts), straight from this
 // client's .pak files. The game ships unversioned properties, so nothing reads without a
@@ -196,7 +197,7 @@ static async Task<int> Run(string[] args)
                     exports.Add(ToJson(e, 6, objSeen, objs));
                 }
             }
-            catch (Exception f) { o["error"] = f.Message; }
+            catch (Exception ex) { o["error"] = ex.Message; }
             o["exports"] = exports;
 
             var anims = new JsonArray();
@@ -208,12 +209,12 @@ static async Task<int> Run(string[] args)
                 var item = new JsonObject { ["type"] = u.ExportType, ["path"] = u.GetPathName() };
                 try
                 {
-                    if (u is UAnimSequence one)      // a sequence: decode + skeleton
+                    if (u is UAnimSequence sequence)      // a sequence: decode + skeleton
                     {
-                        var set = one.ConvertAnims();
+                        var set = sequence.ConvertAnims();
                         // A sequence without a loadable skeleton throws here, and the whole entry
                         // then carries only an error.
-                        var sk = one.Skeleton.Load<USkeleton>()!;
+                        var sk = sequence.Skeleton.Load<USkeleton>()!;
                         var bones = new JsonArray();
                         var bind = new JsonArray();
                         var refs = sk.ReferenceSkeleton;
@@ -223,12 +224,12 @@ static async Task<int> Run(string[] args)
                         {
                             bones.Add(new JsonArray(refs.FinalRefBoneInfo[i].Name.Text,
                                                     refs.FinalRefBoneInfo[i].ParentIndex));
-                            bind.Add(T(refs.FinalRefBonePose[i]));
+                            bind.Add(TransformJson(refs.FinalRefBonePose[i]));
                         }
                         item["skeleton"] = sk.GetPathName();
                         item["bones"] = bones;
                         item["refPose"] = bind;
-                        item["additive"] = one.AdditiveAnimType.ToString();
+                        item["additive"] = sequence.AdditiveAnimType.ToString();
                         var seqs = new JsonArray();
                         foreach (var s in set.Sequences)
                         {
@@ -272,7 +273,7 @@ static async Task<int> Run(string[] args)
                         {
                             // Curve names are optional: if reading them fails the entry keeps an
                             // empty list rather than an error.
-                            foreach (var kv in one.CompressedCurveNames)
+                            foreach (var kv in sequence.CompressedCurveNames)
                                 cvs.Add(kv.DisplayName.Text);
                         }
                         catch { }
@@ -310,7 +311,7 @@ static async Task<int> Run(string[] args)
     var opts = new ExportOptions(
         EMeshFormat.Gltf2, default, default, ETexturePlatform.DesktopMobile, ETextureFormat.Png,
         100, false, false, default, true, false, default,
-        CUE4Parse_Conversion.Writers.UEFormat.Enums.EFileCompressionFormat.None);
+        EFileCompressionFormat.None);
 
     // variants-network dump
     if (args.Contains("--variants"))
@@ -339,7 +340,7 @@ static async Task<int> Run(string[] args)
                         {
                             ["class"] = v.ExportType,
                             ["tag"] = Tag(v, "VariantChannelTag"),
-                            ["name"] = TagText(v, "VariantChannelName"),
+                            ["name"] = LocalizedText(v, "VariantChannelName"),
                         };
                         var optArr = new JsonArray();
                         ch["options"] = optArr;
@@ -354,7 +355,7 @@ static async Task<int> Run(string[] args)
                             {
                                 var entry = new JsonObject
                                 {
-                                    ["name"] = TagText(s, "VariantName"),
+                                    ["name"] = LocalizedText(s, "VariantName"),
                                     ["tag"] = Tag(s, "CustomizationVariantTag"),
                                     ["default"] = s.GetOrDefault<bool>("bIsDefault"),
                                     ["startUnlocked"] = s.GetOrDefault<bool>("bStartUnlocked"),
@@ -399,7 +400,7 @@ static async Task<int> Run(string[] args)
                                 }
                                 if (s.TryGetValue<FStructFallback[]>(out var mps, "VariantMaterialParams"))
                                 {
-                                    var mo = new JsonArray();
+                                    var paramArr = new JsonArray();
                                     foreach (var m in mps)
                                     {
                                         var r = new JsonObject();
@@ -434,9 +435,9 @@ static async Task<int> Run(string[] args)
                                         r["colors"] = col;
                                         r["textures"] = tex;
                                         r["floats"] = flt;
-                                        mo.Add(r);
+                                        paramArr.Add(r);
                                     }
-                                    entry["params"] = mo;
+                                    entry["params"] = paramArr;
                                 }
                                 optArr.Add(entry);
                             }
@@ -447,7 +448,7 @@ static async Task<int> Run(string[] args)
 
                 // Export runs once per item after all references are queued, so shared assets are
                 // written once.
-                var written = await session.RunAsync(outPath, opts, null, default);
+                var written = await session.RunAsync(outPath, opts);
                 foreach (var w in written)
                 {
                     if (!w.Success)
@@ -572,7 +573,7 @@ static string Tag(IPropertyHolder o, string name)
 }
 
 // Returns the localized text's string or an empty string when absent or unreadable.
-static string TagText(IPropertyHolder o, string name)
+static string LocalizedText(IPropertyHolder o, string name)
 {
     try { if (o.TryGetValue<FText>(out var t, name)) return t.Text; } catch { }
     return "";
@@ -646,7 +647,7 @@ static JsonNode? ToJson(object? v, int depth, HashSet<UObject> seen, List<UObjec
             if (st is FRotator fr) return new JsonArray(fr.Pitch, fr.Yaw, fr.Roll);
             if (st is FQuat fq) return new JsonArray(fq.X, fq.Y, fq.Z, fq.W);
             if (st is FLinearColor fc) return new JsonArray(fc.R, fc.G, fc.B, fc.A);
-            if (st is FTransform ft) return T(ft);
+            if (st is FTransform ft) return TransformJson(ft);
             return st?.ToString();
         case UScriptMap map:
             var arr = new JsonArray();
@@ -734,7 +735,7 @@ static JsonObject Expand(UObject u, int depth, HashSet<UObject> seen, List<UObje
 }
 
 // Layout is rotation quaternion XYZW, translation XYZ, scale XYZ: ten numbers per transform.
-static JsonArray T(FTransform t) => new JsonArray
+static JsonArray TransformJson(FTransform t) => new JsonArray
 {
     t.Rotation.X, t.Rotation.Y, t.Rotation.Z, t.Rotation.W,
     t.Translation.X, t.Translation.Y, t.Translation.Z,
