@@ -87,12 +87,12 @@ internal static class HostInfo
         double? capsuleRadius = null, capsuleHalfHeight = null;
         // Every key is present from the start so the JSON always lists all stats, with null for
         // the ones not found.
-        var statsDone = new Dictionary<string, double?>();
+        var stats = new Dictionary<string, double?>();
         foreach (var (key, _) in StatRows)
-            statsDone[key] = null;
-        statsDone["growthSeconds"] = null;
-        statsDone["hungerRate"] = null;
-        statsDone["thirstRate"] = null;
+            stats[key] = null;
+        stats["growthSeconds"] = null;
+        stats["hungerRate"] = null;
+        stats["thirstRate"] = null;
         var abilities = new List<object>();
 
         Dictionary<string, double> damageRows = new(StringComparer.OrdinalIgnoreCase);
@@ -132,7 +132,7 @@ internal static class HostInfo
                     foreach (var stage in new[] { "HatchlingGrowthTimeMinutes", "JuvenileGrowthTimeMinutes", "SubadultGrowthTimeMinutes" })
                         if (cdo.TryGetValue(out float minutes, stage))
                             total += minutes;
-                    statsDone["growthSeconds"] = total * 60.0;
+                    stats["growthSeconds"] = total * 60.0;
                 }
                 else
                     show.Add($"growthSeconds: *GrowthTimeMinutes are native class defaults, not serialized in the blueprint");
@@ -161,15 +161,15 @@ internal static class HostInfo
                     // stat, while channel G is only compared.
                     if (attributeCurve == null || attributeCurve.FloatCurves[0] == null || attributeCurve.FloatCurves[0].Keys.Length == 0)
                     { show.Add($"{key}: attribute curve for {row} could not be loaded"); continue; }
-                    statsDone[key] = Math.Round(attributeCurve.FloatCurves[0].Eval(1f), 3);
+                    stats[key] = Math.Round(attributeCurve.FloatCurves[0].Eval(1f), 3);
                     var second = attributeCurve.FloatCurves[1];
                     if (second != null && second.Keys.Length != 0)
                     {
                         var secondMax = Math.Round(second.Eval(1f), 3);
                         // Values are already rounded to 3 decimals, so the 0.001 tolerance only
                         // absorbs float noise; any real difference is reported.
-                        if (Math.Abs(secondMax - statsDone[key]!.Value) > 0.001)
-                            show.Add($"{key}: curve channel R at growth 1.0 used ({statsDone[key]}), channel G differs ({secondMax}), meaning of the second channel not verified");
+                        if (Math.Abs(secondMax - stats[key]!.Value) > 0.001)
+                            show.Add($"{key}: curve channel R at growth 1.0 used ({stats[key]}), channel G differs ({secondMax}), meaning of the second channel not verified");
                     }
                 }
             }
@@ -182,22 +182,22 @@ internal static class HostInfo
             try
             {
                 var table = provider.LoadPackage(Strip(balance)).GetExports().OfType<UDataTable>().First();
-                foreach (var (name2, row) in table.RowMap)
+                foreach (var (rowKey, row) in table.RowMap)
                 {
-                    var rowName = name2.Text;
+                    var rowName = rowKey.Text;
                     // A row without AttributePercentageValues reads as 0, so a present but empty
                     // Hunger.Decay still yields a rate of 0, not a gap.
                     var value = Math.Round(row.GetOrDefault<float>("AttributePercentageValues"), 6);
                     if (rowName.StartsWith("Damage.", StringComparison.OrdinalIgnoreCase))
                         damageRows[rowName] = value;
                     else if (rowName.Equals("Hunger.Decay", StringComparison.OrdinalIgnoreCase))
-                        statsDone["hungerRate"] = Math.Abs(value);
+                        stats["hungerRate"] = Math.Abs(value);
                     else if (rowName.Equals("Thirst.Decay", StringComparison.OrdinalIgnoreCase))
-                        statsDone["thirstRate"] = Math.Abs(value);
+                        stats["thirstRate"] = Math.Abs(value);
                 }
-                if (statsDone["hungerRate"] == null) show.Add($"hungerRate: row Hunger.Decay missing in the balance table");
+                if (stats["hungerRate"] == null) show.Add($"hungerRate: row Hunger.Decay missing in the balance table");
                 else show.Add($"hungerRate and thirstRate are the magnitudes of Hunger.Decay and Thirst.Decay (AttributePercentageValues, negative in the game files)");
-                if (statsDone["thirstRate"] == null) show.Add($"thirstRate: row Thirst.Decay missing in the balance table");
+                if (stats["thirstRate"] == null) show.Add($"thirstRate: row Thirst.Decay missing in the balance table");
             }
             catch (Exception e) { show.Add(Path.GetFileName(balance) + ": " + e.Message); }
 
@@ -264,7 +264,7 @@ internal static class HostInfo
             species = name.ToLowerInvariant(),
             name = name,
             capsule = new { radius = capsuleRadius, halfHeight = capsuleHalfHeight },
-            stats = statsDone,
+            stats,
             abilities,
             animations,
             show,
@@ -273,7 +273,7 @@ internal static class HostInfo
         // Only the folder, capsule radius, health, at least one ability and one animation decide
         // completeness; a missing half height, growth time, hunger or thirst still counts as
         // complete.
-        var complete = actual != null && capsuleRadius != null && statsDone["health"] != null && abilities.Count > 0 && animations.Count > 0;
+        var complete = actual != null && capsuleRadius != null && stats["health"] != null && abilities.Count > 0 && animations.Count > 0;
         // HasClass is true once a blueprint file exists, even if loading it failed.
         return (json, complete, blueprint != null);
     }
@@ -296,7 +296,7 @@ internal static class HostInfo
     // the damage row is looked up on the class default object of the ability class and, failing that, of its parents
     static string? FindDamageRow(FPackageIndex classRef)
     {
-        var cls = classRef.Load<CUE4Parse.UE4.Objects.UObject.UClass>();
+        var cls = classRef.Load<UClass>();
         // At most 8 classes up the parent chain are searched.
         for (var depth = 0; cls != null && depth < 8; depth++)
         {
@@ -305,7 +305,7 @@ internal static class HostInfo
                 foreach (var p in cdo.Properties)
                     if (p.Name.Text.Contains("BalanceAttributeRow", StringComparison.OrdinalIgnoreCase) && p.Tag?.GenericValue is FName fn && fn.Text.StartsWith("Damage.", StringComparison.OrdinalIgnoreCase))
                         return fn.Text;
-            cls = cls.SuperStruct?.Load<CUE4Parse.UE4.Objects.UObject.UClass>();
+            cls = cls.SuperStruct?.Load<UClass>();
         }
         return null;
     }
