@@ -78,9 +78,9 @@ public class CarTests
         }
         var provider = Support.Mount(paks);
 
-        Assert.Equal("SkodaFabiaRS", CarCommand.FindCar(provider, "skoda fabia-RS")!.Value.group);
-        Assert.Equal("SkodaFabia", CarCommand.FindCar(provider, "Skoda Fabia")!.Value.group);
-        Assert.Equal("Golf", CarCommand.FindCar(provider, "golf gti")!.Value.group);
+        Assert.Equal("SkodaFabiaRS", CarCommand.FindCar(provider, "skoda fabia-RS")!.Value.name);
+        Assert.Equal("SkodaFabia", CarCommand.FindCar(provider, "Skoda Fabia")!.Value.name);
+        Assert.Equal("Golf", CarCommand.FindCar(provider, "golf gti")!.Value.name);
     }
 
     [Fact]

@@ -23,7 +23,7 @@ public static class CarCommand
     /// <summary>Carpeta `acr/Content/Vehicles/&lt;grupo&gt;/&lt;coche&gt;` (la que tiene
     /// Deformable/SK_Body) y nombre del coche. El nombre pedido puede diferir en mayúsculas
     /// o signos del de la carpeta, así que se elige por parecido, no por coincidencia exacta.</summary>
-    public static (string path, string group)? FindCar(DefaultFileProvider provider, string template)
+    public static (string path, string name)? FindCar(DefaultFileProvider provider, string template)
     {
         string want = Norm(template);
         var cands = provider.Files.Keys
@@ -71,10 +71,10 @@ public static class CarCommand
 
         // La malla SK_ del colisionador trae su propia pose de los huesos Root_: si se parece
         // a la del esqueleto, se corrigen con ella las pequeñas diferencias.
-        var coll2 = Find("^" + Regex.Escape(folder) + @"/DeformableCollider/SK_(?![^/]*Physics)[^/]+\.uasset$");
-        if (coll2 != null && Bytes(coll2) is { } cm2)
+        var collMeshPath = Find("^" + Regex.Escape(folder) + @"/DeformableCollider/SK_(?![^/]*Physics)[^/]+\.uasset$");
+        if (collMeshPath != null && Bytes(collMeshPath) is { } cmb)
         {
-            var near = AcrMesh.Skeleton(cm2)
+            var near = AcrMesh.Skeleton(cmb)
                 .Where(kv => kv.Key.StartsWith("Root_") && coll.ContainsKey(kv.Key))
                 .ToList();
             // The mesh pose is only used if every shared Root_ bone lies within 20 cm of the
@@ -203,12 +203,12 @@ public static class CarCommand
                 var car = Norm(name);
                 // [2..] drops the "T_" prefix before normalising, so it is comparable with the car
                 // name.
-                var best = icons.Select(k => (path: k, club: Norm(Path.GetFileNameWithoutExtension(k)[2..])))
-                                .OrderByDescending(x => CommonPrefix(car, x.club) * 10 - Math.Abs(car.Length - x.club.Length))
+                var best = icons.Select(k => (path: k, name: Norm(Path.GetFileNameWithoutExtension(k)[2..])))
+                                .OrderByDescending(x => CommonPrefix(car, x.name) * 10 - Math.Abs(car.Length - x.name.Length))
                                 .FirstOrDefault();
                 // A best guess is only accepted if it shares at least six leading characters with
                 // the car name. Otherwise there is no thumbnail.
-                if (best.path != null && CommonPrefix(car, best.club) >= 6) thumb = best.path;
+                if (best.path != null && CommonPrefix(car, best.name) >= 6) thumb = best.path;
             }
             if (thumb != null && Bytes(thumb) is { } tbuf && UiTexture.ToPng(tbuf, Path.Combine(outDir, "thumb.png"), 640))
                 Console.Error.WriteLine("miniatura " + thumb);
@@ -216,7 +216,7 @@ public static class CarCommand
                 Console.Error.WriteLine("sin miniatura del juego (" + (thumb ?? "no hay DA_ con imagen") + ")");
 
             // mesh.bin holds the buffers in Emit order, and each mesh.json entry points into it by
-            // the byte offsets from W and WU.
+            // the byte offsets from WriteFloats and WriteUints.
             File.WriteAllBytes(Path.Combine(outDir, "mesh.bin"), bin.ToArray());
             File.WriteAllText(Path.Combine(outDir, "mesh.json"),
                 JsonSerializer.Serialize(new { car = name, folder, meshes }));
@@ -287,12 +287,12 @@ public static class CarCommand
                 // keeps its number in num.
                 var matSlot = m.Slots is not null && slot < m.Slots.Count ? m.Slots[slot] : "";
                 meshes.Add(new { part, kind, slot = matSlot, num = slot, nt = nts, nv,
-                    pos = W(sp), nrm = W(sn), uv = W(suv), idx = WU(sub), nidx = sub.Length });
+                    pos = WriteFloats(sp), nrm = WriteFloats(sn), uv = WriteFloats(suv), idx = WriteUints(sub), nidx = sub.Length });
             }
             Console.Error.WriteLine($"  {part}: {total} vértices, {m.Sections.Count} secciones");
         }
 
-        int W(float[] a)
+        int WriteFloats(float[] a)
         {
             // The returned value is the byte offset in mesh.bin where this array starts, and
             // mesh.json uses it to find the array. The int cast limits the file to 2 GB.
@@ -303,7 +303,7 @@ public static class CarCommand
             return off;
         }
 
-        int WU(uint[] a)
+        int WriteUints(uint[] a)
         {
             int off = (int)bin.Length;
             var b = new byte[a.Length * 4];

@@ -59,7 +59,7 @@ public static class AcrMesh {
             if (o + 16 + (long)cnt * 12 > b.Length) continue;
             // Smaller float3 runs can pass the same test, so the block with the most vertices is
             // kept.
-            if (best == null || cnt > best.Value.n) best = ((int)o, (int)cnt);
+            if (best == null || cnt > best.Value.n) best = (o, (int)cnt);
         }
         return best;
     }
@@ -220,21 +220,20 @@ public static class AcrMesh {
         int numIdx = (int)(idxBytes / (idxWide == 1 ? 4u : 2u));
         md.Idx = new uint[numIdx];
         for (int i = 0; i < md.Idx.Length; i++) md.Idx[i] = idxWide == 1 ? U32(b, p + 4 * i) : U16(b, p + 2 * i);
-        int idxOff = posOff, nv = n;
         // This looks back up to 400000 bytes before the positions block for 20-byte section
         // records. The first complete chain found ends the search.
-        for (int o = Math.Max(0, idxOff - 400000); o < idxOff - 20 && md.Sections.Count == 0; o++) {
+        for (int o = Math.Max(0, posOff - 400000); o < posOff - 20 && md.Sections.Count == 0; o++) {
             int mat = I32(b, o); uint fl = U32(b, o+4), ntri = U32(b, o+8), mv = U32(b, o+12), xv = U32(b, o+16);
-            if (fl != 0 || mat < 0 || mat >= 64 || ntri == 0 || ntri > numIdx / 3 || xv >= nv || mv > xv) continue;
+            if (fl != 0 || mat < 0 || mat >= 64 || ntri == 0 || ntri > numIdx / 3 || xv >= n || mv > xv) continue;
             var secs = new List<(int, int, int)> { (mat, 0, (int)ntri) };
             long tot = ntri * 3; int q = o + 20;
             while (tot < numIdx) {
                 bool ok = false;
-                for (int s2 = q; s2 < Math.Min(q + 200, idxOff - 20); s2++) {
+                for (int s2 = q; s2 < Math.Min(q + 200, posOff - 20); s2++) {
                     int m2 = I32(b, s2); uint t2 = U32(b, s2+4), n2 = U32(b, s2+8), ma = U32(b, s2+12), mx = U32(b, s2+16);
                     // Each following record's first index must equal the running total of indices,
                     // and it is searched for within 200 bytes of the previous record.
-                    if (t2 != tot || m2 < 0 || m2 >= 64 || n2 == 0 || mx >= nv || ma > mx) continue;
+                    if (t2 != tot || m2 < 0 || m2 >= 64 || n2 == 0 || mx >= n || ma > mx) continue;
                     secs.Add((m2, (int)tot, (int)n2)); tot += n2 * 3; q = s2 + 20; ok = true; break;
                 }
                 if (!ok) break;
@@ -297,7 +296,7 @@ public static class AcrMesh {
         var result = new Dictionary<string, (Matrix4x4, Vector3)>();
         // A transform is 10 doubles, 80 bytes in all: a unit quaternion, then the translation,
         // then the scale. Each scale component must have a magnitude between 1e-3 and 1000.
-        bool IsT(int o) {
+        bool IsTransform(int o) {
             if (o + 80 > b.Length) return false;
             double qq = F64(b, o), qx = F64(b, o + 8), qy = F64(b, o + 16), qz = F64(b, o + 24);
             if (Math.Abs(qq * qq + qx * qx + qy * qy + qz * qz - 1) > 1e-3) return false;
@@ -310,8 +309,8 @@ public static class AcrMesh {
             uint cnt = U32(b, o);
             // A pose array has a count from 2 to 600 followed by that many valid transforms back
             // to back.
-            if (cnt is >= 2 and <= 600 && IsT(o + 4)) { bool ok = true;
-                for (int i = 0; i < cnt && ok; i++) ok = IsT(o + 4 + 80 * i);
+            if (cnt is >= 2 and <= 600 && IsTransform(o + 4)) { bool ok = true;
+                for (int i = 0; i < cnt && ok; i++) ok = IsTransform(o + 4 + 80 * i);
                 if (ok) { poff = o; n = (int)cnt; } }
         }
         if (poff < 0) return result;
