@@ -23,9 +23,9 @@ public static class CarCommand
     /// <summary>Carpeta `acr/Content/Vehicles/&lt;grupo&gt;/&lt;coche&gt;` (la que tiene
     /// Deformable/SK_Body) y nombre del coche. El nombre pedido puede diferir en mayúsculas
     /// o signos del de la carpeta, así que se elige por parecido, no por coincidencia exacta.</summary>
-    public static (string path, string name)? FindCar(DefaultFileProvider provider, string template)
+    public static (string path, string name)? FindCar(DefaultFileProvider provider, string carName)
     {
-        string want = Norm(template);
+        string want = Norm(carName);
         var cands = provider.Files.Keys
             .Select(k => Regex.Match(k, @"^acr/Content/Vehicles/([^/]+)/([^/]+)/Deformable/SK_Body\.uasset$", RegexOptions.IgnoreCase))
             .Where(m => m.Success)
@@ -55,9 +55,9 @@ public static class CarCommand
         return i;
     }
 
-    public static int Run(DefaultFileProvider provider, string template, string outDir)
+    public static int Run(DefaultFileProvider provider, string carName, string outDir)
     {
-        var found = FindCar(provider, template);
+        var found = FindCar(provider, carName);
         // Exit code 4 means no car folder was found, and 0 means success.
         if (found is null) { Console.Error.WriteLine("coche no encontrado"); return 4; }
         var (folder, name) = found.Value;
